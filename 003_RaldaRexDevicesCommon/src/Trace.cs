@@ -25,7 +25,7 @@ namespace RaldaRex.Devices.Common
             // Levels are ordered Verbose to Critical, so a message passes when its level is at or
             // above TraceManager.Level; with the threshold at Warning, Warning, Error and Critical
             // are written.
-            if (condition >= TraceManager.Level)
+            if (condition >= (TraceLoggerLevel)TraceManager.Level)
             {
                 WriteLine(text);
             }

@@ -36,7 +36,17 @@ namespace RaldaRex.Devices.Common.TransportLayer
             ReceiveData = 0xB0,
             MiscData = 0xC0,
             PassThroughCommand = 0XD0,
+            GetLocal = 0xE0,
             GetGlobal = 0XF0
+        }
+
+        /// <summary>
+        /// The first data byte of a GetGlobal query: which attribute is asked for.
+        /// </summary>
+        public enum GlobalAttribute : byte
+        {
+            Id = 0x01,
+            ConnectedDevice = 0x02
         }
         
         private DeviceCommand command = new DeviceCommand();

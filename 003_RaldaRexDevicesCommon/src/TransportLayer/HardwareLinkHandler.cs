@@ -200,7 +200,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 {
                     responsePacket = SendCommand(commandPacket, timeoutMilliSeconds);
 
-                    if (responsePacket.Command == DeviceDataPacket.DeviceCommand.AckNack)
+                    if (responsePacket.Command == DeviceDataPacket.DeviceCommand.NegativeAck)
                     {
                         System.Diagnostics.Trace.WriteLineIf(TraceManager.Switch.TraceError, "Device Nacked Command!");
                         throw new ApplicationException("Device Nacked Command!");
@@ -830,7 +830,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 KillRecording();
                 if (RecordingFailure != null)
                 {
-                    UnhandledExceptionEventArgs args = new UnhandledExceptionEventArgs(ex, false);
+                    UnhandledExceptionEventArgs args = new UnhandledExceptionEventArgs(ex);
                     RecordingFailure(this, args);
                 }
                 else
