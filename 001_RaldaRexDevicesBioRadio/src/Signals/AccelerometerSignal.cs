@@ -1,7 +1,7 @@
 using System;
 using RaldaRex.Devices.BioRadio.Configuration;
 using RaldaRex.Devices.Common;
-using RaldaRex.Devices.Common.Signal;
+using static RaldaRex.Devices.Common.Signal;
 
 namespace RaldaRex.Devices.BioRadio.Signals
 {

@@ -1,7 +1,7 @@
 namespace RaldaRex.Devices.BioRadio.Signals
 {
     using Configuration;
-    using Common.Signal;
+    using static Common.Signal;
     using Common;
 
     public class PpgSignal : BioRadioSignal
@@ -10,7 +10,7 @@ namespace RaldaRex.Devices.BioRadio.Signals
         {
         }
 
-        internal static string GetChannelName(NoninChannelConfiguration channel)
+        internal static string GetChannelName(PulseOxChannelConfiguration channel)
         {
             string label = "PPG ";
             // An empty name falls back to the external sensor pod id, so "PPG " is never left
@@ -18,7 +18,7 @@ namespace RaldaRex.Devices.BioRadio.Signals
             return label + (channel.Name == string.Empty ? channel.GetExternalSensorPodId().ToString() : channel.Name);
         }
 
-        internal PpgSignal(SignalGroup owner, int? bufferSize, NoninChannelConfiguration channelConfig )
+        internal PpgSignal(SignalGroup owner, int? bufferSize, PulseOxChannelConfiguration channelConfig )
             : base (owner, GetChannelName(channelConfig), bufferSize, ppgScale, 160,  0, 0, 65535, 250, channelConfig)
         {
             this.Units = string.Empty;
