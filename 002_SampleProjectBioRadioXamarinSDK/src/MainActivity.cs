@@ -258,7 +258,7 @@ namespace SampleProject_BioRadio_XamarinSDK
                     int readCount = 0;
                     // readCount counts single scaled values across all channels, not samples per
                     // channel.
-                    while (readCount < 3000 )
+                    while (readCount <= 3000 )
                     {
                         foreach (SignalGroup group in device.SignalGroups)
                         {
