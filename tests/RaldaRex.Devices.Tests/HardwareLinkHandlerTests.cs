@@ -85,7 +85,11 @@ namespace RaldaRex.Devices.Tests
 
             sender.SendPredeterminedLengthPacket(new DeviceDataPacket(DeviceDataPacket.DeviceCommand.ReceiveData, payload));
             sender.SendPredeterminedLengthPacket(new DeviceDataPacket(DeviceDataPacket.DeviceCommand.ReceiveData, payload.Reverse().ToArray()));
-            foreach (byte[] frame in wire.Written.ToArray()) wire.Feed(frame);
+            // The first PacketLength packet is split across two reads, after its high length byte.
+            byte[] bytes = wire.Written.SelectMany(f => f).ToArray();
+            wire.Feed(bytes.Take(3).ToArray());
+            receiver.ProcessData();
+            wire.Feed(bytes.Skip(3).ToArray());
             receiver.ProcessData();
 
             Assert.Equal(2, received.Count);

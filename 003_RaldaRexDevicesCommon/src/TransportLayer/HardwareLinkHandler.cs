@@ -533,10 +533,6 @@ namespace RaldaRex.Devices.Common.TransportLayer
         internal void ProcessData()
         {
             int bytesRead = 0;
-            // lengthTemp is a local, so it resets at every ProcessData call. If a PacketLength
-            // packet is split across two reads, the high byte is lost and the low byte alone
-            // becomes the length.
-            UInt32 lengthTemp = 0;
             //reads any data available on the transport, assembles and validates device messages
             //	invokes the device data callback when a message is successfully assembled
             //	invokes the bad packet handler when an invalid data message is received
@@ -567,6 +563,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                             {
                                 parserState = PacketParserState.Header;
                                 currentDataIndex = 0;
+                                lengthTemp = 0;
                                 calculatedChecksum = data;
                             }
                             // Every byte seen while hunting resets the raw capture. When a sync
@@ -928,6 +925,11 @@ namespace RaldaRex.Devices.Common.TransportLayer
         /// Length of the packets sent with a predetermined length
         /// </summary>        
         UInt32 _predeterminedPacketLength;
+
+        /// <summary>
+        /// The length a PacketLength packet carries, kept across reads until its packet ends
+        /// </summary>
+        UInt32 lengthTemp;
 
         PacketParserState parserState;
 
