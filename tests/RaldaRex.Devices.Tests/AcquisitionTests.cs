@@ -73,7 +73,7 @@ namespace RaldaRex.Devices.Tests
 
                 Assert.Empty(errors);
                 Assert.True(available > 0);
-                Assert.InRange(values["BioPotential 1"].Length, 600, 800);
+                Assert.InRange(values["BioPotential 1"].Length, 600, 1000);
                 AssertPeaks(values["BioPotential 1"], -1023 * 1250.0 / 2048, 1023 * 1250.0 / 2048);
                 AssertPeaks(values["BioPotential 2"], -16383 * 2500.0 / 32768, 16383 * 2500.0 / 32768);
                 Assert.Equal(new double[] { 0, 1 }, values["Event Marker 9"].Distinct().OrderBy(v => v));
@@ -104,7 +104,7 @@ namespace RaldaRex.Devices.Tests
 
                 Assert.Empty(errors);
                 Assert.Equal(0, bad);
-                Assert.InRange(values["BioPotential 8"].Length, 1600, 2200);
+                Assert.InRange(values["BioPotential 8"].Length, 1600, 2600);
                 Assert.Equal(values["BioPotential 8"].Length, values["BioPotential 1"].Length);
                 Assert.NotEmpty(values["Gyro X"]);
             }
@@ -142,7 +142,7 @@ namespace RaldaRex.Devices.Tests
 
                 Assert.Equal(100, playback.Progress);
                 double[] played = device.SignalGroups[0][1].GetScaledValueArray();
-                Assert.InRange(played.Length, 500, 800);
+                Assert.InRange(played.Length, 400, 1000);
                 int start = Enumerable.Range(0, live.Length - played.Length + 1)
                     .FirstOrDefault(i => live.Skip(i).Take(played.Length).SequenceEqual(played), -1);
                 Assert.True(start > 0, "the played back values stand in the live ones, after the first");

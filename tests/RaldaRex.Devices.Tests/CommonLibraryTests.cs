@@ -11,7 +11,7 @@ using Xunit;
 namespace RaldaRex.Devices.Tests
 {
     /// <summary>
-    /// Tests that change STANDIN_DEVICES run one at a time.
+    /// Tests that change process-wide settings (STANDIN_DEVICES, the trace level) run one at a time.
     /// </summary>
     [CollectionDefinition("StandInDevices", DisableParallelization = true)]
     public class StandInDevicesCollection { }
@@ -60,28 +60,29 @@ namespace RaldaRex.Devices.Tests
                 Assert.Equal("first file", reader.ReadToEnd());
         }
 
-        [Fact]
-        public void FileLoggingWritesToItsPathUntilSwitchedOff()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
-            TraceManager.FileLoggingPath = path;
-
-            TraceManager.FileLogging = true;
-            TraceManager.FunctionEntry(this, "WhileLogging");
-            TraceManager.FunctionExit();
-            TraceManager.FileLogging = false;
-            Trace.WriteLine("AfterLogging");
-
-            string log = File.ReadAllText(path);
-            Assert.Contains("Trace Logging Enabled", log);
-            Assert.Contains("CommonLibraryTests.WhileLogging", log);
-            Assert.Contains("Trace Logging Disabled", log);
-            Assert.DoesNotContain("AfterLogging", log);
-        }
-
         [Collection("StandInDevices")]
-        public class Radio
+        public class SharedSettings
         {
+            [Fact]
+            public void FileLoggingWritesToItsPathUntilSwitchedOff()
+            {
+                string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
+                TraceManager.Level = TraceLevel.Info;
+                TraceManager.FileLoggingPath = path;
+
+                TraceManager.FileLogging = true;
+                TraceManager.FunctionEntry(this, "WhileLogging");
+                TraceManager.FunctionExit();
+                TraceManager.FileLogging = false;
+                Trace.WriteLine("AfterLogging");
+
+                string log = File.ReadAllText(path);
+                Assert.Contains("Trace Logging Enabled", log);
+                Assert.Contains("SharedSettings.WhileLogging", log);
+                Assert.Contains("Trace Logging Disabled", log);
+                Assert.DoesNotContain("AfterLogging", log);
+            }
+
             [Fact]
             public void IsBluetoothRadioEnabledAnswersFromTheRadio()
             {
