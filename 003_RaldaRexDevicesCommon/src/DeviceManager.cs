@@ -126,6 +126,8 @@ namespace RaldaRex.Devices.Common
             
             foreach (FTDI.FT_DEVICE_INFO_NODE node in nodeList)
             {
+                // Each device keeps a handle of its own, so several can be open at once.
+                ftdiMaster = new FTDI();
                 // Chips that fail to open are skipped. Chips that open but fail identification are
                 // swallowed by the empty catch and left out of the exclusion list, so the
                 // base-station sweep tries them next. The finally closes the chip in both cases.
@@ -232,7 +234,7 @@ namespace RaldaRex.Devices.Common
 
         /// <summary>
         /// A device filter of Unknown accepts every paired type. Any node that throws while probing
-        /// is skipped rather than failing the sweep, and the shared FTDI handle is always closed.
+        /// is skipped rather than failing the sweep, and its FTDI handle is closed.
         /// </summary>
         internal static List<BaseStation> FindAllBaseStations(DeviceTypeCode deviceFilter, List<string> ftdiSerialNumbersToExclude)
         {
@@ -255,6 +257,8 @@ namespace RaldaRex.Devices.Common
                     {
                         if (ftdiSerialNumbersToExclude.Contains(node.SerialNumber)) continue;
 
+                        // Each station keeps a handle of its own, as each direct device does.
+                        ftdiSweeper = new FTDI();
                         BaseStation baseStation = new BaseStation(ftdiSweeper, node);
                         baseStation.Open();
                         // Idle mode is set before the paired type is read, and the station is
@@ -270,6 +274,7 @@ namespace RaldaRex.Devices.Common
                     }
                     catch (Exception)
                     {
+                        ftdiSweeper.Close();
                         continue;
                     }
                 }

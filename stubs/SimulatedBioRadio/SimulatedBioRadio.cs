@@ -6,8 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
@@ -17,11 +15,10 @@ namespace StandIns
     /// A simulated BioRadio listening on 127.0.0.1; it serves one client at a time and the next after
     /// it leaves.
     /// </summary>
-    public class SimulatedBioRadio : IDisposable
+    public class SimulatedBioRadio : SimulatedDevice
     {
         #region Constants
-        const byte Sync = 0xF0;
-        const byte NegativeAck = 0x00, PacketLength = 0x70, SetParam = 0x40, GetParam = 0x50, SetState = 0x60, ReceiveData = 0xB0, GetGlobal = 0xF0;
+        const byte PacketLength = 0x70, SetParam = 0x40, GetParam = 0x50, SetState = 0x60, ReceiveData = 0xB0;
         const int Slots = 14, SlowRate = 250, StreamPeriodMs = 20;
         #endregion
 
@@ -37,11 +34,6 @@ namespace StandIns
         bool acquiring;
         #endregion
 
-        TcpListener listener;
-        Thread acceptThread;
-        Stream client;
-        readonly object writeLock = new object();
-
         /// <summary>
         /// A fresh device: every channel disabled, 250 samples per second, the clock at 2000-01-01.
         /// </summary>
@@ -56,74 +48,22 @@ namespace StandIns
             }
         }
 
-        /// <summary>
-        /// Starts listening; port 0 takes a free one. Returns the port.
-        /// </summary>
-        public int Start(int port)
+        protected override void ClientLeft()
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            acceptThread = new Thread(AcceptClients) { IsBackground = true, Name = "Simulated BioRadio" };
-            acceptThread.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        public void Dispose()
-        {
-            listener.Stop();
-            Stream current = client;
-            if (current != null)
-                current.Dispose();
-        }
-
-        void AcceptClients()
-        {
-            while (true)
-            {
-                TcpClient tcp;
-                try { tcp = listener.AcceptTcpClient(); }
-                catch (SocketException) { return; }
-                catch (ObjectDisposedException) { return; }
-                catch (InvalidOperationException) { return; }
-                tcp.NoDelay = true;
-                using (tcp)
-                using (client = tcp.GetStream())
-                {
-                    try { Serve(client); }
-                    catch (IOException) { }
-                    catch (ObjectDisposedException) { }
-                }
-                lock (stateLock) acquiring = false;
-                client = null;
-            }
+            lock (stateLock) acquiring = false;
         }
 
         #region Commands
         /// <summary>
-        /// Reads commands until the client leaves: sync, header (command, response bit 3, length
-        /// bits 0 to 2, 6 meaning a length byte follows), data.
+        /// Answers each command until the client leaves.
         /// </summary>
-        void Serve(Stream stream)
+        protected override void Serve(Stream stream)
         {
-            int b;
-            while ((b = stream.ReadByte()) >= 0)
-            {
-                if (b != Sync) continue;
-                int header = ReadByteOrThrow(stream);
-                int length = header & 0x07;
-                if (length == 6) length = ReadByteOrThrow(stream);
-                byte[] data = new byte[length];
-                for (int i = 0; i < length; i++) data[i] = (byte)ReadByteOrThrow(stream);
+            int header;
+            byte[] data;
+            while ((data = ReadFrame(stream, out header)) != null)
                 if ((header & 0x08) == 0)
                     Answer(stream, (byte)(header & 0xF0), data);
-            }
-        }
-
-        static int ReadByteOrThrow(Stream stream)
-        {
-            int b = stream.ReadByte();
-            if (b < 0) throw new IOException("Client left");
-            return b;
         }
 
         void Answer(Stream stream, byte command, byte[] data)
@@ -295,39 +235,11 @@ namespace StandIns
         #endregion
 
         #region Framing
-        static byte[] Frame(int header, byte[] data)
-        {
-            if (data.Length < 6)
-                return Concat(new byte[] { Sync, (byte)(header | data.Length) }, data);
-            return Concat(new byte[] { Sync, (byte)(header | 6), (byte)data.Length }, data);
-        }
-
         static byte[] WithChecksum(byte[] frame)
         {
             int sum = 0;
             foreach (byte b in frame) sum += b;
             return Concat(frame, new byte[] { (byte)(sum >> 8), (byte)sum });
-        }
-
-        void Send(Stream stream, byte[] bytes)
-        {
-            lock (writeLock)
-                stream.Write(bytes, 0, bytes.Length);
-        }
-
-        static byte[] Concat(byte[] a, byte[] b)
-        {
-            byte[] result = new byte[a.Length + b.Length];
-            a.CopyTo(result, 0);
-            b.CopyTo(result, a.Length);
-            return result;
-        }
-
-        static byte[] Tail(byte[] data, int start)
-        {
-            byte[] result = new byte[data.Length - start];
-            Array.Copy(data, start, result, 0, result.Length);
-            return result;
         }
         #endregion
     }

@@ -201,6 +201,67 @@ namespace RaldaRex.Devices.Tests
             }
 
             [Fact]
+            public void GetDevicesOpensEachDirectDeviceOnItsOwnChip()
+            {
+                using (var first = new SimulatedBioRadio("AAA1"))
+                using (var second = new SimulatedBioRadio("BBB2"))
+                {
+                    int firstPort = first.Start(0), secondPort = second.Start(0);
+                    WithDevices($"BioRadio AAA1@00A0C6000001=127.0.0.1:{firstPort},BioRadio BBB2@00A0C6000002=127.0.0.1:{secondPort}", () =>
+                    {
+                        var devices = new BioRadioDeviceManager(new MockTransportProvider()).GetDevices().ToList();
+                        try
+                        {
+                            Assert.Equal(2, devices.Count);
+                            Assert.True(devices[0].Connect());
+                            Assert.True(devices[1].Connect());
+                            AssertConnected(devices[0], "AAA1");
+                            AssertConnected(devices[1], "BBB2");
+                            Assert.Equal(3.95, devices[0].GetBatteryInfo().Voltage, 3);
+                        }
+                        finally { devices.ForEach(d => d.Dispose()); }
+                    });
+                }
+            }
+
+            [Fact]
+            public void GetDevicesFindsABioRadioBehindABaseStation()
+            {
+                using (var direct = new SimulatedBioRadio("AAA1"))
+                using (var remote = new SimulatedBioRadio("BBB2"))
+                {
+                    int directPort = direct.Start(0);
+                    using (var station = new SimulatedBaseStation("ST", "127.0.0.1", remote.Start(0)))
+                    {
+                        int stationPort = station.Start(0);
+                        WithDevices($"BioRadio AAA1@00A0C6000001=127.0.0.1:{directPort},Receiver@00A0C6000003=127.0.0.1:{stationPort}", () =>
+                        {
+                            var devices = new BioRadioDeviceManager(new MockTransportProvider()).GetDevices().ToList();
+                            try
+                            {
+                                Assert.Equal(new[] { "", "ST" }, devices.Select(d => d.Name));
+                                var device = devices[1];
+                                Assert.True(device.Connect());
+                                AssertConnected(device, "ST");
+                                var query = new DeviceDataPacket(DeviceDataPacket.DeviceCommand.GetGlobal, new byte[] { 0x00 });
+                                Assert.All(new[] { device.Connection.SendCommand(query), device.Connection.SendCommand(query) },
+                                    reply => Assert.Equal(DeviceDataPacket.DeviceCommand.GetGlobal, reply.Command));
+                                var config = FullConfiguration();
+                                device.SetConfiguration(config);
+                                Assert.Equal(Describe(config), Describe(device.GetConfiguration()));
+
+                                device.StartAcquisition();
+                                Thread.Sleep(500);
+                                device.StopAcquisition();
+                                Assert.All(device.SignalGroups.SelectMany(g => g), s => Assert.NotEmpty(s.GetScaledValueArray()));
+                            }
+                            finally { devices.ForEach(d => d.Dispose()); }
+                        });
+                    }
+                }
+            }
+
+            [Fact]
             public void GetBluetoothDeviceByAddressOverTheRadio()
             {
                 using (var simulator = new SimulatedBioRadio("BT01"))

@@ -331,10 +331,10 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 if (command.Length < 6)
                     pktLength = command.Length + 3;
                 else
-                    pktLength = command.Length + 2;
+                    pktLength = command.Length + 4;
 
-                destinationId = baseStation.Id;
-                // The id is reversed in place, so the array returned by Id is itself reordered.
+                destinationId = (byte[])baseStation.Id.Clone();
+                // A copy of the id is reversed, so the destination is the same on every command.
                 // The first two bytes are then written as the destination.
                 Array.Reverse(destinationId);
                 // 0xD0 with length field 6 always sends an explicit outer length byte.
