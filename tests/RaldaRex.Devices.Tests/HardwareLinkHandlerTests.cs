@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using RaldaRex.Devices.Common.TransportLayer;
@@ -95,6 +97,32 @@ namespace RaldaRex.Devices.Tests
             Assert.Equal(2, received.Count);
             Assert.Equal(payload, received[0]);
             Assert.Equal(payload.Reverse(), received[1]);
+        }
+
+        [Fact]
+        public void TimedOutCommandLeavesChecksumsOnForDataAndItsRecording()
+        {
+            var transport = new TestTransport();
+            var sender = new TestTransport();
+            byte[] payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+            new HardwareLinkHandler(sender).SendPredeterminedLengthPacket(new DeviceDataPacket(DeviceDataPacket.DeviceCommand.ReceiveData, payload));
+            byte[] bytes = sender.Written.SelectMany(f => f).ToArray();
+            string file = Path.GetTempFileName();
+            var received = new BlockingCollection<byte[]>();
+            using (var link = new HardwareLinkHandler(transport))
+            {
+                link.DataMessageReceived += p => received.Add(p.Data.ToArray());
+                var query = new DeviceDataPacket(DeviceDataPacket.DeviceCommand.GetGlobal, new byte[] { 0 });
+                Assert.Throws<TimeoutException>(() => link.SendCommand(query, 1, 50));
+
+                link.RecordRawData(file, new RecordingHeader { DeviceId = "AB", FirmwareVersion = "1.0", HardwareVersion = "1.0" });
+                transport.Feed(bytes);
+                Assert.True(received.TryTake(out byte[] data, 2000));
+                Assert.Equal(payload, data);
+                link.StopRecording();
+            }
+            Assert.Equal(bytes, File.ReadAllBytes(file).Skip(512));
+            File.Delete(file);
         }
 
         [Fact]

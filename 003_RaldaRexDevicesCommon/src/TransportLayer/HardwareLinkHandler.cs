@@ -149,20 +149,24 @@ namespace RaldaRex.Devices.Common.TransportLayer
         public DeviceDataPacket SendCommand(DeviceDataPacket command, int timeoutMilliseconds)
         {
             // Both send paths read the reply with checksums off. The caller's setting is put back
-            // afterwards, but an exception from a send path skips the restore and leaves checksums
-            // off.
+            // afterwards, also when a send path throws.
             bool checksum = usesChecksum; //save its value for later, as this function should not be dependent on the value of checksum
             usesChecksum = false; //overriden by this function
 
             DeviceDataPacket response;
             // A BaseStation transport needs the wrapped frame built by
             // SendCommandThroughBaseStation. Every other transport gets a plain frame.
-            if (this.TransportLayer is BaseStation)
-                response = SendCommandThroughBaseStation(command, timeoutMilliseconds);
-            else
-                response = SendDirectCommand(command, timeoutMilliseconds);
-
-            usesChecksum = checksum; //restore the value of checksum from before this function was called.
+            try
+            {
+                if (this.TransportLayer is BaseStation)
+                    response = SendCommandThroughBaseStation(command, timeoutMilliseconds);
+                else
+                    response = SendDirectCommand(command, timeoutMilliseconds);
+            }
+            finally
+            {
+                usesChecksum = checksum; //restore the value of checksum from before this function was called.
+            }
 
             return response;
         }
