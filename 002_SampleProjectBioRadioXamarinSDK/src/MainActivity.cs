@@ -101,7 +101,7 @@ namespace SampleProject_BioRadio_XamarinSDK
                 // The returned list is not used; the list on screen is filled only through
                 // MyFoundDvice.
                 List<BluetoothDeviceInfo> devices = search.FindBluetoothDevices();
-                pairedSensorIdText.Text = "Select a device!";
+                RunOnUiThread(() => pairedSensorIdText.Text = "Select a device!");
             });
         }
 

@@ -11,12 +11,20 @@ namespace Android.App
     {
         private static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private static readonly Looper context = new Looper();
+        private static readonly Thread thread = new Thread(Loop) { IsBackground = true, Name = "main" };
         private static int busy;
 
         static MainThread()
         {
-            Thread thread = new Thread(Loop) { IsBackground = true, Name = "main" };
             thread.Start();
+        }
+
+        /// <summary>
+        /// Whether the calling thread is the main thread.
+        /// </summary>
+        public static bool IsCurrent
+        {
+            get { return Thread.CurrentThread == thread; }
         }
 
         private static void Loop()

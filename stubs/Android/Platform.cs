@@ -215,6 +215,17 @@ namespace Android.App
         {
             return contentView == null ? null : contentView.Find(id) as T;
         }
+
+        /// <summary>
+        /// Runs the action now on the main thread, or posts it there from another thread.
+        /// </summary>
+        public void RunOnUiThread(Action action)
+        {
+            if (MainThread.IsCurrent)
+                action();
+            else
+                MainThread.Post(action);
+        }
     }
 }
 
@@ -291,7 +302,21 @@ namespace Android.Widget
             Text = string.Empty;
         }
 
-        public string Text { get; set; }
+        private string text;
+
+        /// <summary>
+        /// As on Android, only the main thread, which made the views, may change the text.
+        /// </summary>
+        public string Text
+        {
+            get { return text; }
+            set
+            {
+                if (!Android.App.MainThread.IsCurrent)
+                    throw new InvalidOperationException("Only the original thread that created a view hierarchy can touch its views.");
+                text = value;
+            }
+        }
     }
 
     public class Button : TextView
