@@ -143,20 +143,22 @@ namespace RaldaRex.Devices.Common
         #region EventHandler Caller Methods
         internal void OnSignalBufferOverflow(SignalDataEventArgs args)
         {
-            if (this.SignalBufferOverflowed != null)
+            EventHandler<SignalDataEventArgs> handler = this.SignalBufferOverflowed;
+            if (handler != null)
             {
                 // Handlers run on a thread-pool thread, so they never block the caller and may run
-                // after this method returns.
-                ThreadPool.QueueUserWorkItem((o) => { SignalBufferOverflowed(this, args); });
+                // after this method returns; the ones attached now run even if removed meanwhile.
+                ThreadPool.QueueUserWorkItem((o) => { handler(this, args); });
             }
         }       
 
         internal void OnGeneralOperationError(UnhandledExceptionEventArgs args)
         {
             Trace.WriteLineIf(TraceManager.Switch.TraceWarning, string.Format("!!General Operation Error!!{0}", args.ToString()));
-            if (this.GeneralOperationError != null)
+            EventHandler<UnhandledExceptionEventArgs> handler = this.GeneralOperationError;
+            if (handler != null)
             {
-                ThreadPool.QueueUserWorkItem((o) => { GeneralOperationError(this, args); });
+                ThreadPool.QueueUserWorkItem((o) => { handler(this, args); });
             }
         }
         /// <summary>
@@ -169,9 +171,10 @@ namespace RaldaRex.Devices.Common
             if(args.Exception != null)
                 errorMessage = args.Exception.Message;
             Trace.WriteLineIf(TraceManager.Switch.TraceWarning, string.Format("!!Communications Error!!{0}", errorMessage));
-            if (this.CommunicationError != null)
+            EventHandler<CommunicationErrorArgs> handler = this.CommunicationError;
+            if (handler != null)
             {
-                ThreadPool.QueueUserWorkItem((o) => { CommunicationError(this, args); });
+                ThreadPool.QueueUserWorkItem((o) => { handler(this, args); });
             }
         }
 
@@ -205,8 +208,10 @@ namespace RaldaRex.Devices.Common
 
                 Trace.WriteLineIf(TraceManager.Switch.TraceVerbose, "Subscribing to DataMessageReceived - ProcessPacketForStatusData");
                 // Subscribed after initialization, so status packets arriving during the wait are
-                // not passed to ProcessPacketForStatusData.
-                Connection.DataMessageReceived += new HardwareLinkHandler.DataReceivedHandler(ProcessPacketForStatusData);
+                // not passed to ProcessPacketForStatusData; a failed one subscribes nothing, so a
+                // repeated Connect adds no second handler.
+                if (IsConnected)
+                    Connection.DataMessageReceived += new HardwareLinkHandler.DataReceivedHandler(ProcessPacketForStatusData);
                 TraceManager.FunctionExit();
             }
             //success

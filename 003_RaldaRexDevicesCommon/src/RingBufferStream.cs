@@ -25,6 +25,10 @@ namespace RaldaRex.Devices.Common
         int readPosition;	//this is the position in the buffer for the next read	
         int writePosition;	//this is the position in the buffer for the next write
         private byte[] dataBuffer;
+        /// <summary>
+        /// Every lock is taken on this, since ExpandBuffer replaces dataBuffer.
+        /// </summary>
+        private readonly object syncRoot = new object();
         #endregion
 
         #region Public Properties
@@ -87,7 +91,7 @@ namespace RaldaRex.Devices.Common
         {
             get
             {
-                lock (DataBuffer)
+                lock (syncRoot)
                 {
                     if (writePosition >= readPosition)
                     {
@@ -111,7 +115,7 @@ namespace RaldaRex.Devices.Common
         {
             get
             {
-                lock (DataBuffer)
+                lock (syncRoot)
                 {
                     if (writePosition >= this.readPosition)
                     {
@@ -142,7 +146,7 @@ namespace RaldaRex.Devices.Common
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            lock (this.DataBuffer)
+            lock (syncRoot)
             {
                 long totalDataAvailable = this.ActualLength;
 
@@ -219,7 +223,7 @@ namespace RaldaRex.Devices.Common
 
         public override void Write(byte[] buffer, int offset, int length)
         {
-            lock (this.DataBuffer)
+            lock (syncRoot)
             {
                 // Write fits before the end of the array without wrapping.
                 if (this.writePosition + length <= dataBuffer.Length)
@@ -231,7 +235,7 @@ namespace RaldaRex.Devices.Common
                         theoreticalNewWriteP = 0;
 
                     //wrap around by wrapping around but colliding 
-                    if ((this.writePosition < this.readPosition && theoreticalNewWriteP >= readPosition) || theoreticalNewWriteP == readPosition)
+                    if ((this.writePosition < this.readPosition && this.writePosition + length >= readPosition) || theoreticalNewWriteP == readPosition)
                     {//executed the block on first write if prepopulate read position
                     // or if buffer overflow
                         if (dataBuffer.Length < BufferSize)
@@ -262,8 +266,9 @@ namespace RaldaRex.Devices.Common
                     //less than the read position
                     int numBytesFromBeg = length - numBytesUpTillEnd - 1;
 
-                    // Refuses a wrap that would reach the read position, keeping the one-byte gap.
-                    if (numBytesFromBeg >= readPosition - 1)
+                    // Refuses a wrap that would reach the read position, keeping the one-byte gap,
+                    // and any write to the end while unread data lies between it and the end.
+                    if (this.writePosition < this.readPosition || numBytesFromBeg >= readPosition - 1)
                     {//need to resize as the buffer fills
                         if (dataBuffer.Length < BufferSize)
                         {
@@ -327,8 +332,8 @@ namespace RaldaRex.Devices.Common
 
         protected override void Dispose(bool disposing)
         {
-            // Any later access to the buffer after this fails, because every lock and copy uses
-            // this array.
+            // Any later access to the buffer after this fails, because every copy uses this
+            // array.
             this.dataBuffer = null;
             base.Dispose(disposing);
         }

@@ -187,8 +187,11 @@ namespace RaldaRex.Devices.Common
         /// </summary>
         public void Reset()
         {
-            this.ReadingsAvailable = 0;
-            this.RawDataStream.Flush();
+            lock (RawDataStream)
+            {
+                this.ReadingsAvailable = 0;
+                this.RawDataStream.Flush();
+            }
         }
 
         /// <summary>

@@ -150,6 +150,21 @@ namespace RaldaRex.Devices.Tests
         }
 
         [Fact]
+        public void IndentedXmlHeaderIsReadAndItsErrorsReported()
+        {
+            string file = Path.GetTempFileName();
+            string xml = "<Recording RecordTime=\"2024-05-06T07:08:09\">\n  <DeviceInfo>\n    <Type>4</Type>\n    <ID>AB12</ID>\n  </DeviceInfo>\n" +
+                "  <VersionInfo>\n    <Hardware>2.1</Hardware>\n    <Firmware>4.3</Firmware>\n  </VersionInfo>\n  <StudyInfo>\n    <ID>S7</ID>\n  </StudyInfo>\n</Recording>\n";
+            File.WriteAllText(file, xml);
+            var header = new RecordingHeader(file);
+            Assert.Equal(("AB12", "2.1", "4.3", "S7"), (header.DeviceId, header.HardwareVersion, header.FirmwareVersion, header.StudyId));
+
+            File.WriteAllText(file, xml.Replace("<Firmware>4.3</Firmware>", ""));
+            Assert.Throws<InvalidOperationException>(() => new RecordingHeader(file));
+            File.Delete(file);
+        }
+
+        [Fact]
         public void MissedPacketAndFullBufferAreReported()
         {
             var transport = new TestTransport();

@@ -58,6 +58,24 @@ namespace RaldaRex.Devices.Tests
                 Assert.Equal("second file", reader.ReadToEnd());
             using (var reader = new StreamReader(provider.GetReceivedFileStream(0)))
                 Assert.Equal("first file", reader.ReadToEnd());
+            using (var reader = new StreamReader(provider.GetReceivedFileStream(1)))
+                Assert.Equal("second file", reader.ReadToEnd());
+        }
+
+        [Fact]
+        public void RingBufferKeepsUnreadBytesWhenAWriteWrapsPastItsEnd()
+        {
+            var ring = new RingBufferStream();
+            byte[] bytes = Enumerable.Range(0, 20600).Select(i => (byte)(i * 7)).ToArray();
+            ring.Write(bytes, 0, 8000);
+            ring.Read(new byte[7000], 0, 7000);
+            // Unread bytes now run from 7000 to the array's end (10240) and on from its start.
+            ring.Write(bytes, 8000, 3000);
+            ring.Write(bytes, 11000, 9600);
+
+            byte[] read = new byte[13600];
+            Assert.Equal(13600, ring.Read(read, 0, read.Length));
+            Assert.Equal(bytes.Skip(7000), read);
         }
 
         [Collection("StandInDevices")]

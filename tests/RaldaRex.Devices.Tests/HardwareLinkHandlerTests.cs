@@ -39,7 +39,14 @@ namespace RaldaRex.Devices.Tests
         {
             var transport = new TestTransport();
             byte next = 1;
-            transport.Respond = frame => new byte[] { 0xF0, 0xFB, 0x00, next, (byte)(next++ + 1) };
+            // The reply comes while the command is still being written, so a listener that is
+            // already running parses it before SendCommand waits.
+            transport.Respond = frame =>
+            {
+                transport.Feed(0xF0, 0xFB, 0x00, next, (byte)(next++ + 1));
+                Thread.Sleep(50);
+                return null;
+            };
             using (var link = new HardwareLinkHandler(transport))
             {
                 var query = new DeviceDataPacket(DeviceDataPacket.DeviceCommand.GetGlobal, new byte[] { 0 });

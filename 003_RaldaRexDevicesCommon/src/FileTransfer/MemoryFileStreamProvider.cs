@@ -33,10 +33,10 @@ namespace RaldaRex.Devices.Common.FileTransfer
 
         public System.IO.Stream GetReceivedFileStream(int index)
         {
-            // Rewinding lets one file be read more than once, but the stream returned here does
-            // not leave the buffer open, so disposing it closes that stored file.
+            // Rewinding lets one file be read more than once; the stream returned here leaves the
+            // buffer open, so disposing it keeps that stored file.
             streamList[index].Position = 0;
-            return new DeflateStream(streamList[index], CompressionMode.Decompress,false);
+            return new DeflateStream(streamList[index], CompressionMode.Decompress,true);
         }
 
         public int StreamCount

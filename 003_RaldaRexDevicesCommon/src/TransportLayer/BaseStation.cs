@@ -304,7 +304,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 catch(TimeoutException)
                 {
                     // TCP devices will be trapped by this Timeout.
-                    result = true;
+                    result = false;
                 }
 
                 return result;

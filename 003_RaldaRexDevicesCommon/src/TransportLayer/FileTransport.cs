@@ -30,12 +30,15 @@ namespace RaldaRex.Devices.Common.TransportLayer
 
         /// <summary>
         /// The finalizer closes and disposes the stream again, which also happens after Dispose
-        /// because finalization is not suppressed.
+        /// because finalization is not suppressed. A constructor that threw left no stream.
         /// </summary>
         ~FileTransport()
         {
-            InputFileStream.Close();
-            InputFileStream.Dispose();
+            if (InputFileStream != null)
+            {
+                InputFileStream.Close();
+                InputFileStream.Dispose();
+            }
         }
         
         public Stream BaseStream

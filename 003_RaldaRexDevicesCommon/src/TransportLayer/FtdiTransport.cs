@@ -281,8 +281,8 @@ namespace RaldaRex.Devices.Common.TransportLayer
         public override void  Write(byte[] buffer, int offset, int count)
         {
             UInt32 bytesWritten = 0;
-            // Only the zero-offset path checks bytesWritten against count and throws; the offset
-            // path copies into a temporary buffer and ignores both status and the byte count.
+            // Both paths check bytesWritten against count and throw; the offset path first copies
+            // into a temporary buffer.
             if (offset == 0)
             {
                 FTDI.FT_STATUS status = device.Write(buffer, count, ref bytesWritten);
@@ -297,7 +297,12 @@ namespace RaldaRex.Devices.Common.TransportLayer
             {
                 byte[] offsetbuffer = new byte[count];
                 System.Buffer.BlockCopy(buffer, offset, offsetbuffer, 0, count);
-                device.Write(offsetbuffer, count, ref bytesWritten);
+                FTDI.FT_STATUS status = device.Write(offsetbuffer, count, ref bytesWritten);
+
+                if (bytesWritten != count)
+                {
+                    throw new Exception(String.Format("FTDI Write error {0}", status.ToString()));
+                }
             }
         }
 

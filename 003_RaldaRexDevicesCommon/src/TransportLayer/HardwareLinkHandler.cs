@@ -246,6 +246,9 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 System.Diagnostics.Trace.WriteLineIf(TraceManager.Switch.TraceVerbose, " Cmd Data = " + BitConverter.ToString(command.Data));
             }
 
+            // The handle is reset before the write, so a reply parsed by a listener that is
+            // already running still wakes the wait below.
+            ResponseWaitHandle.Reset();
             lock (TransportLayer)
             {
                 if (!TransportLayer.IsOpen)
@@ -278,9 +281,6 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 TransportLayer.BaseStream.Flush();
             } //end lock(TransportLayer)
 
-            // The handle is reset only after the write. A reply parsed before this reset would be
-            // lost and the wait would time out.
-            ResponseWaitHandle.Reset();
             StartListening();
 
             // A response packet needs no reply, so the sent packet itself is returned at once.

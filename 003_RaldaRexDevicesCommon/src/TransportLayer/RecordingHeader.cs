@@ -78,15 +78,16 @@ namespace RaldaRex.Devices.Common.TransportLayer
         /// <param name="fileName">Name of the recording</param>
         public RecordingHeader(string fileName)
         {
-            // Any failure in the XML parse falls back to the binary layout, so a file need not say
-            // which format it holds.
+            // A failure before the XML root's RecordTime is read falls back to the binary layout,
+            // so a file need not say which format it holds; a later one is the XML header's own
+            // error and reaches the caller.
             using (var input = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 try
                 {
                     ParseXmlHeader(input);
                 }
-                catch
+                catch (Exception) when (RecordingTime == default(DateTime))
                 {
                     // The XML reader may have consumed part of the stream before failing, so the
                     // binary parse must restart at offset zero.
@@ -150,6 +151,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                     // Hardware is read before Firmware, so the two elements must appear in that
                     // order inside VersionInfo.
                     HardwareVersion = versionInfo.ReadElementContentAsString();
+                    versionInfo.ReadToNextSibling("Firmware");
                     FirmwareVersion = versionInfo.ReadElementContentAsString();
                 }
                 reader.ReadToNextSibling ("StudyInfo");
