@@ -563,6 +563,7 @@ namespace RaldaRex.Devices.Common
                     // The second response byte holds the type code; no check is made that the
                     // value is defined in DeviceTypeCode.
                     DeviceTypeCode typeCode = (DeviceTypeCode)response.Data[1];
+                    Trace.Unindent();
                     return typeCode;
                 }
                 catch (Exception e)
@@ -574,14 +575,10 @@ namespace RaldaRex.Devices.Common
                     {
                         //rethrow exception after 3 retries
                         Trace.WriteLineIf(TraceManager.Switch.TraceError, e.ToString());
+                        // The indent is reduced once, on the return or on this final rethrow.
+                        Trace.Unindent();
                         throw;
                     }
-                }
-                finally
-                {
-                    // Runs on every attempt, including retries, so the indent is reduced more than
-                    // once when attempts fail.
-                    Trace.Unindent();
                 }
             }
         }

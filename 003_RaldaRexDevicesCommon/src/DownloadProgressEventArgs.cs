@@ -27,6 +27,7 @@ namespace RaldaRex.Devices.Common
 
         private int bytesReceived;
         private string currentFileName = "";
+        private readonly object currentFileNameLock = new object();
         private int currentFileSize;
         private int fileBytesReceived;
         private uint totalFileBytes;
@@ -45,13 +46,12 @@ namespace RaldaRex.Devices.Common
         }
 
         /// <summary>
-        /// The lock object is the current string, so a setter swaps the lock target; a reader and a
-        /// writer holding different string instances do not exclude each other.
+        /// The lock object is this instance's own, so a reader and a writer exclude each other.
         /// </summary>
         public string CurrentFileName
         {
-            get { lock (currentFileName) { return currentFileName; }}
-            internal set { lock (currentFileName) { currentFileName = value; } }
+            get { lock (currentFileNameLock) { return currentFileName; }}
+            internal set { lock (currentFileNameLock) { currentFileName = value; } }
         }
 
         public Int32 CurrentFileSize

@@ -92,9 +92,9 @@ namespace RaldaRex.Devices.Common
                 {
                     // One second is 10,000,000 ticks, so 100 samples per second gives 100,000
                     // ticks (10 ms). The division is integer, so a rate of zero throws
-                    // DivideByZeroException, and the result is cached, so later changes to
-                    // SamplesPerSecond have no effect once this has been read.
-                    sampleInterval = new TimeSpan(10000000 / SamplesPerSecond);
+                    // DivideByZeroException; the result is not kept, so it follows
+                    // SamplesPerSecond.
+                    return new TimeSpan(10000000 / SamplesPerSecond);
                 }
                 return sampleInterval.Value;
             }
@@ -259,11 +259,12 @@ namespace RaldaRex.Devices.Common
         }
 
         /// <summary>
-        /// Reads exactly count readings with no check against ReadingsAvailable, unlike
-        /// GetRawValues(int count).
+        /// Reads exactly count readings; like GetRawValues(int count), more than ReadingsAvailable
+        /// throws before any is read.
         /// </summary>
         public double[] GetScaledValueArray(int count)
         {
+            if (count > ReadingsAvailable) throw new ArgumentOutOfRangeException("count", "Count is greater than available number of samples");
             double[] result = new double[count];
             for (int i = 0; i < count; i++)
             {
@@ -296,6 +297,7 @@ namespace RaldaRex.Devices.Common
 
         public Int64[] GetRawValueArray(int count)
         {
+            if (count > ReadingsAvailable) throw new ArgumentOutOfRangeException("count", "Count is greater than available number of samples");
             Int64[] result = new Int64[count];
             for (int i = 0; i < count; i++)
             {
@@ -310,7 +312,7 @@ namespace RaldaRex.Devices.Common
         /// </summary>
         public IEnumerable<Int64> GetRawValues(int count)
         {
-            if (count > ReadingsAvailable) throw new ArgumentOutOfRangeException("Count is greater than available number of samples");
+            if (count > ReadingsAvailable) throw new ArgumentOutOfRangeException("count", "Count is greater than available number of samples");
             for (int i = 0; i < count; i++)
             {
                 yield return GetNextRawValue();

@@ -116,9 +116,10 @@ namespace RaldaRex.Devices.Common
         /// </summary>
         private void FireDataArrivedEvent(object e) {
             // Fires the dataarrived event in a worker thread
-            if (SignalDataAvailable != null)
-                lock (SignalDataAvailable)
-                    SignalDataAvailable(this, (SignalDataEventArgs)e);
+            EventHandler<SignalDataEventArgs> handler = SignalDataAvailable;
+            if (handler != null)
+                lock (handler)
+                    handler(this, (SignalDataEventArgs)e);
         }
 
         #region IDisposable Members

@@ -85,6 +85,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 clientDevice.Close();
                 clientDevice.Dispose();
             }
+            connectionEventHandle.Close();
             //Call parent dispose method
             base.Dispose(disposing);
         }
@@ -310,7 +311,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
         {
             try
             {
-                Registry.CurrentUser.CreateSubKey(subKey);
+                Registry.CurrentUser.CreateSubKey(subKey).Dispose();
             }
             catch
             {
@@ -393,7 +394,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
         internal static List<BluetoothDeviceInfo> SearchDevices(string deviceTypeFilter, int inquiryLength = 10)
         {
             List<BluetoothDeviceInfo> deviceList = new List<BluetoothDeviceInfo>();
-            BluetoothClient deviceClient = new BluetoothClient();
+            using BluetoothClient deviceClient = new BluetoothClient();
             // The inquiry length is in seconds, so the default search blocks for about 10 seconds.
             deviceClient.InquiryLength = new TimeSpan(0, 0, inquiryLength);
             InTheHand.Net.Sockets.BluetoothDeviceInfo[] foundDevices = deviceClient.DiscoverDevices(maxDevices: 255, authenticated: true, remembered: true, unknown: true, discoverableOnly: true );

@@ -250,6 +250,8 @@ namespace RaldaRex.Devices.Common.TransportLayer
             if (offset > 0 && count > 0)
                 readBuffer = new byte[count];
             FTDI.FT_STATUS status = device.Read(readBuffer, (UInt32)count, ref bytesRead);
+            if (status != FTDI.FT_STATUS.FT_OK)
+                throw new Exception(String.Format("FTDI Read error {0}", status.ToString()));
             if (readBuffer != buffer)
                 System.Buffer.BlockCopy(readBuffer, 0, buffer, offset, (int)bytesRead);
 
@@ -304,6 +306,16 @@ namespace RaldaRex.Devices.Common.TransportLayer
                     throw new Exception(String.Format("FTDI Write error {0}", status.ToString()));
                 }
             }
+        }
+
+        /// <summary>
+        /// Disposing closes the device handle, as CloseConnection does.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                CloseConnection();
+            base.Dispose(disposing);
         }
 
     }

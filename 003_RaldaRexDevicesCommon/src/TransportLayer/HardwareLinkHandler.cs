@@ -810,7 +810,9 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 // exception is rethrown on the listener thread, where ProcessData discards it.
                 lock (RawDataWriter)
                 {
-                    RawDataWriter.Write(lastRawPacket, 0, rawPacketIndex);
+                    // Checked again under the lock, since StopRecording may have closed the writer.
+                    if (IsRecordingRawData)
+                        RawDataWriter.Write(lastRawPacket, 0, rawPacketIndex);
                 }
             }
             catch (Exception ex)
@@ -998,8 +1000,10 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 if (ListenThread.IsAlive)
                     StopListenerThread();
             TransportLayer.Dispose();
-            // Dispose stops the listener and disposes the transport. It does not close a recording
-            // in progress.
+            // Dispose stops the listener, disposes the transport and closes a recording in
+            // progress.
+            if (IsRecordingRawData)
+                StopRecording();
             GC.SuppressFinalize(this);
         }
         #endregion
