@@ -13,4 +13,4 @@ second=$!
 trap 'kill $first $second 2>/dev/null' EXIT
 export STANDIN_DEVICES="BioRadio AYA@00A0C6000001=127.0.0.1:5555,BioRadio AVB@00A0C6000002=127.0.0.1:5556"
 dotnet stubs/Android/bin/Debug/net10.0/AndroidStandIn.dll \
-    002_SampleProjectBioRadioXamarinSDK/bin/Debug/net10.0/SampleProject_BioRadio_XamarinSDK.dll
+    SampleProject_BioRadio_XamarinSDK/bin/Debug/net10.0/SampleProject_BioRadio_XamarinSDK.dll
