@@ -1,8 +1,7 @@
 namespace RaldaRex.Devices.Common
 {
     /// <summary>
-    /// The declaration order sets the numeric values that the &gt;= comparison in TraceLogger
-    /// relies on, so new levels must be inserted in severity order.
+    /// Declared from least to most severe, so the numeric values follow severity.
     /// </summary>
     public enum TraceLoggerLevel
     {

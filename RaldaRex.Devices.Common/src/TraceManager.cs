@@ -14,7 +14,7 @@ namespace RaldaRex.Devices.Common
         /// if a system trace listener is attached to System.Diagnostics.Trace
         /// </summary>
 #if TRACE
-        private static System.Diagnostics.TraceSwitch apiTraceSwitch;
+        private static TraceSwitch apiTraceSwitch;
 #endif
         /// <summary>
         /// True is custom file logging has already been set up.
@@ -41,7 +41,7 @@ namespace RaldaRex.Devices.Common
         {
             fileLoggingPath = "";
 #if TRACE
-            apiTraceSwitch = new System.Diagnostics.TraceSwitch("apiTraceSwitch", "Tracing Switch for the CommonDeviceAPI");
+            apiTraceSwitch = new TraceSwitch("apiTraceSwitch", "Tracing Switch for the CommonDeviceAPI");
             apiTraceSwitch.Level = TraceLevel.Info;
 #endif
             loggingIsOn = false;
@@ -130,7 +130,7 @@ namespace RaldaRex.Devices.Common
         /// <summary>
         /// Gets the TraceSwitch for the trace manager
         /// </summary>
-        public static System.Diagnostics.TraceSwitch Switch
+        public static TraceSwitch Switch
         {
 #if TRACE
             get { return apiTraceSwitch; }

@@ -833,7 +833,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 KillRecording();
                 if (RecordingFailure != null)
                 {
-                    UnhandledExceptionEventArgs args = new UnhandledExceptionEventArgs(ex);
+                    UnhandledExceptionEventArgs args = new UnhandledExceptionEventArgs(ex, false);
                     RecordingFailure(this, args);
                 }
                 else
