@@ -48,7 +48,7 @@ namespace RaldaRex.Devices.BioRadio
                 baseDevice = (DaqDevice)value;
             }
         }
-		RingBufferTransport2 bufferTransportLayer;
+		RingBufferTransport bufferTransportLayer;
 		Stream inputFile;
 
 		public double Progress
@@ -67,7 +67,7 @@ namespace RaldaRex.Devices.BioRadio
 		/// </summary>
 		public DateTime RecordingStartTime { get; private set; }
 
-		internal RingBufferTransport2 BufferTransportLayer
+		internal RingBufferTransport BufferTransportLayer
 		{
 			get
 			{
@@ -96,7 +96,7 @@ namespace RaldaRex.Devices.BioRadio
 			}
 		}
 
-		internal VirtualDeviceAdapter(IDaqDevice device, RingBufferTransport2 bufferTransport, Stream inputStream) : this(device, bufferTransport, inputStream, DateTime.MinValue)
+		internal VirtualDeviceAdapter(IDaqDevice device, RingBufferTransport bufferTransport, Stream inputStream) : this(device, bufferTransport, inputStream, DateTime.MinValue)
 		{
 		}
 
@@ -104,7 +104,7 @@ namespace RaldaRex.Devices.BioRadio
 		/// Specify previously recorded packet file and DAQ device configuration to play back data.
 		/// </summary>
 		/// <param name="inputStream">Opened file with recorded packets.</param>
-		internal VirtualDeviceAdapter(IDaqDevice device, RingBufferTransport2 bufferTransport, Stream inputStream, DateTime recordingStartTime)
+		internal VirtualDeviceAdapter(IDaqDevice device, RingBufferTransport bufferTransport, Stream inputStream, DateTime recordingStartTime)
         {
 			RecordingStartTime = recordingStartTime;
 
@@ -140,7 +140,7 @@ namespace RaldaRex.Devices.BioRadio
         /// Specify previously recorded file name and DAQ device configuration to play back data.
         /// </summary>
         /// <param name="fileName">Name of file with recorded packets.</param>
-        internal VirtualDeviceAdapter(IDaqDevice device, RingBufferTransport2 bufferTransport, string fileName):
+        internal VirtualDeviceAdapter(IDaqDevice device, RingBufferTransport bufferTransport, string fileName):
             this(device, bufferTransport, File.OpenRead(fileName))
         {
 		}
@@ -161,7 +161,7 @@ namespace RaldaRex.Devices.BioRadio
         {
 			byte[] buffer = new byte[chunkSize];
             // The transport's base stream is expected to be a RingBufferStream, as
-            // RingBufferTransport2 provides.
+            // RingBufferTransport provides.
             RingBufferStream bufferAsRingBuffer = BufferTransportLayer.BaseStream as RingBufferStream;
             int numBytesFed = InputFile.Read(buffer, 0, chunkSize);
 			if (numBytesFed > 0)

@@ -9,7 +9,7 @@ namespace RaldaRex.Devices.BioRadio.TransportLayer
 	/// In-memory transport: the device reads from a ring buffer that the playback adapter fills, so
 	/// no physical connection exists.
 	/// </summary>
-	class RingBufferTransport2 : IDeviceTransport, IDisposable
+	class RingBufferTransport : IDeviceTransport, IDisposable
     {
 		private RingBufferStream ringBuffer;
 		public RingBufferStream RingBuffer
@@ -24,12 +24,12 @@ namespace RaldaRex.Devices.BioRadio.TransportLayer
 			}
 		}
 
-		internal RingBufferTransport2()
+		internal RingBufferTransport()
 		{
 			ringBuffer = new RingBufferStream();
 		}
 
-		internal RingBufferTransport2(int bufferSize)
+		internal RingBufferTransport(int bufferSize)
 		{
 			ringBuffer = new RingBufferStream(bufferSize);
 		}
