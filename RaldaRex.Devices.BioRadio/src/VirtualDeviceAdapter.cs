@@ -57,8 +57,7 @@ namespace RaldaRex.Devices.BioRadio
 			{
 				// Percentage of the recorded stream consumed so far, 0 to 100; it needs a stream
 				// that supports Length and Position.
-				double progress = ((double)InputFile.Position / (double)InputFile.Length) * 100;
-				return progress;
+				return (double)InputFile.Position / InputFile.Length * 100;
 			}
 		}
 

@@ -55,7 +55,7 @@ namespace RaldaRex.Devices.Common
             FeedNextChunk(1024);
         }
         internal VirtualDeviceAdapter(IDaqDevice device, RingBufferTransport bufferTransport, string fileName)
-            : this(device, bufferTransport, (Stream)File.OpenRead(fileName))
+            : this(device, bufferTransport, File.OpenRead(fileName))
         {
         }
         public void FeedNextChunk()

@@ -29,7 +29,7 @@ namespace SampleProject_BioRadio_XamarinSDK
                 bioCh.ChannelIndex = i+1;
                 bioCh.Coupling = CouplingType.DC;
                 bioCh.Enabled = true;
-                bioCh.Gain = (byte)2;
+                bioCh.Gain = 2;
                 bioCh.OperationMode = BioPotentialChannelMode.LowNoise;
                 bioCh.Name = "Channel_" + i;
                 bioCh.PresetCode = 0x007B;

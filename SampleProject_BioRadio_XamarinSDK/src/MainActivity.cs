@@ -100,7 +100,7 @@ namespace SampleProject_BioRadio_XamarinSDK
                 search.DeviceFoundEvent += MyFoundDvice;                
                 // The returned list is not used; the list on screen is filled only through
                 // MyFoundDvice.
-                List<BluetoothDeviceInfo> devices = search.FindBluetoothDevices();
+                search.FindBluetoothDevices();
                 RunOnUiThread(() => pairedSensorIdText.Text = "Select a device!");
             });
         }

@@ -29,7 +29,7 @@ namespace RaldaRex.Devices.BioRadio.Signals
 		{
 			// 13107 counts per volt, so 65535 counts gives 5.0 V, matching the 0 to 5 V range
 			// below.
-			return ((double)(x)) / 13107.0;
+			return x / 13107.0;
 		}
 
 		internal AuxiliarySignal(SignalGroup owner, int? bufferSize, AuxiliaryChannelConfiguration channelConfig)

@@ -64,7 +64,7 @@ namespace RaldaRex.Devices.BioRadio.TransportLayer
 
 		public void Dispose()
 		{
-			((Stream)ringBuffer).Dispose();
+			ringBuffer.Dispose();
 		}
     }
 }

@@ -290,11 +290,10 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 {
                     // Packet response length is 3 with a OP_SET_LOCAL_ATTRIBUTE + FAIL_NO_BT_MODULE or length of 5 if it has a BT module.
 
-                    int deviceCommand = (int)DeviceDataPacket.DeviceCommand.GetLocal;
                     // One zero byte of data is sent as the local attribute query.
                     byte[] deviceCommandData = new byte[1];
                     DeviceDataPacket dataPacket = new DeviceDataPacket(
-                        (DeviceDataPacket.DeviceCommand)deviceCommand, deviceCommandData);
+                        DeviceDataPacket.DeviceCommand.GetLocal, deviceCommandData);
 
                     var response = this.linkHandler.SendCommand(dataPacket);
                     // A reply of 3 bytes means no Bluetooth module and 5 means one is fitted, so

@@ -121,7 +121,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
 
                         // Each setup step throws on a non-OK status, which sends control to the
                         // retry handler below.
-                        status = device.SetBaudRate((UInt32)460800);
+                        status = device.SetBaudRate(460800);
                         if (status != FTDI.FT_STATUS.FT_OK)
                         {
                             string msg = "Failed to set Baud rate (error " + status.ToString() + ")";

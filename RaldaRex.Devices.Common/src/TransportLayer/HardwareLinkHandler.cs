@@ -690,7 +690,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                             // when checksums are on. A byte of 2 or less leaves no payload, so the
                             // packet is dropped and parsing goes back to looking for a sync byte
                             // without raising a bad-packet event.
-                            int length2 = (int)(UsesChecksum ? (int)data - 2 : data);
+                            int length2 = UsesChecksum ? data - 2 : data;
                             if (length2 <= 0)
                                 parserState = PacketParserState.SyncByte;
                             else

@@ -210,14 +210,10 @@ namespace RaldaRex.Devices.Common.TransportLayer
             stream.WriteByte((byte) DeviceType);
             // Versions must look like "d.d": only characters 0 and 2 are used, so "1.4" gives
             // bytes 1 and 4 and "10.2" would not fit.
-            byte temp = byte.Parse(FirmwareVersion[0].ToString());
-            byte temp2 = byte.Parse(FirmwareVersion[2].ToString());
-            stream.WriteByte(temp);
-            stream.WriteByte(temp2);
-            temp = byte.Parse(HardwareVersion[0].ToString());
-            temp2 = byte.Parse(HardwareVersion[2].ToString());
-            stream.WriteByte(temp);
-            stream.WriteByte(temp2);
+            stream.WriteByte(byte.Parse(FirmwareVersion[0].ToString()));
+            stream.WriteByte(byte.Parse(FirmwareVersion[2].ToString()));
+            stream.WriteByte(byte.Parse(HardwareVersion[0].ToString()));
+            stream.WriteByte(byte.Parse(HardwareVersion[2].ToString()));
             stream.Close();
             return headerBytes;
         }
