@@ -510,7 +510,7 @@ namespace RaldaRex.Devices.Common
             DeviceDataPacket idPacket = new DeviceDataPacket();
             idPacket.Command = DeviceDataPacket.DeviceCommand.GetGlobal;
             idPacket.Data = new byte[1];
-            idPacket.Data[0] = 0x01;
+            idPacket.Data[0] = (byte)DeviceDataPacket.GlobalAttribute.Id;
 
             //retry up to 3 times
             for (int i = 0; ; )

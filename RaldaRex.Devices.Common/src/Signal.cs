@@ -94,7 +94,7 @@ namespace RaldaRex.Devices.Common
                     // ticks (10 ms). The division is integer, so a rate of zero throws
                     // DivideByZeroException; the result is not kept, so it follows
                     // SamplesPerSecond.
-                    return new TimeSpan(10000000 / SamplesPerSecond);
+                    return new TimeSpan(TimeSpan.TicksPerSecond / SamplesPerSecond);
                 }
                 return sampleInterval.Value;
             }

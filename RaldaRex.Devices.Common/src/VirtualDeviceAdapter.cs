@@ -42,9 +42,9 @@ namespace RaldaRex.Devices.Common
             BaseDevice = device;
             BufferTransportLayer = bufferTransport;
             int value;
-            // Skips any header up to the first 240 byte, then steps back so that byte is the first
+            // Skips any header up to the first sync byte, then steps back so that byte is the first
             // one fed to the device.
-            do { value = InputFile.ReadByte(); } while (value != 240 && value != -1);
+            do { value = InputFile.ReadByte(); } while (value != HardwareLinkHandler.PacketSyncByte && value != -1);
             if (value != -1)
                 InputFile.Position -= 1L;
             // The device must be connected and acquiring before the first chunk arrives so that

@@ -42,7 +42,7 @@ namespace RaldaRex.Devices.BioRadio.Signals
 
 		internal AccelerometerSignal(SignalGroup owner, int? bufferSize, int sampleRate, int indexMems, MemsChannelConfiguration channelConfig)
 			: base(owner, GetChannelName(indexMems), bufferSize, 
-			new ScaleFunction(ConvertRawCountsToGs), 8, -8, Int16.MinValue, Int16.MaxValue, 250, channelConfig)
+			new ScaleFunction(ConvertRawCountsToGs), 8, -8, Int16.MinValue, Int16.MaxValue, BioRadioDevice.SlowSampleRate, channelConfig)
 		{
             Units = "g";
 		}

@@ -33,7 +33,7 @@ namespace RaldaRex.Devices.BioRadio.Signals
 		}
 
 		internal AuxiliarySignal(SignalGroup owner, int? bufferSize, AuxiliaryChannelConfiguration channelConfig)
-			: base(owner, GetChannelName(channelConfig), bufferSize, new ScaleFunction(ConvertRawCountsToVolts), 5, 0, 0, 65535, 250, channelConfig)
+			: base(owner, GetChannelName(channelConfig), bufferSize, new ScaleFunction(ConvertRawCountsToVolts), 5, 0, 0, 65535, BioRadioDevice.SlowSampleRate, channelConfig)
 		{
             Units = "V";
 

@@ -43,7 +43,7 @@ namespace RaldaRex.Devices.BioRadio.Signals
 
 		internal GyroscopeSignal(SignalGroup owner, int? bufferSize, int sampleRate, int gyroIndex,  MemsChannelConfiguration channelConfig)
 			: base(owner, GetChannelName(gyroIndex), bufferSize, 
-			new ScaleFunction(ConvertRawCountToDegreesPerSecond), 2000, -2000, Int16.MinValue, Int16.MaxValue, 250, channelConfig)
+			new ScaleFunction(ConvertRawCountToDegreesPerSecond), 2000, -2000, Int16.MinValue, Int16.MaxValue, BioRadioDevice.SlowSampleRate, channelConfig)
 		{
             Units = "°/s";
 		}

@@ -19,7 +19,7 @@ namespace RaldaRex.Devices.BioRadio.Signals
         }
 
         internal PpgSignal(SignalGroup owner, int? bufferSize, PulseOxChannelConfiguration channelConfig )
-            : base (owner, GetChannelName(channelConfig), bufferSize, ppgScale, 160,  0, 0, 65535, 250, channelConfig)
+            : base (owner, GetChannelName(channelConfig), bufferSize, ppgScale, 160,  0, 0, 65535, BioRadioDevice.SlowSampleRate, channelConfig)
         {
             this.Units = string.Empty;
         }

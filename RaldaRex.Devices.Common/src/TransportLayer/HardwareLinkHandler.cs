@@ -314,7 +314,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
         {
             TraceManager.FunctionEntry(System.Diagnostics.TraceLevel.Info, this, "SendCommandThroughBaseStation()");
             byte[] destinationId = null;
-            byte headerByte = 0xD0;
+            byte headerByte = (byte)DeviceDataPacket.DeviceCommand.PassThroughCommand;
             BaseStation baseStation = this.TransportLayer as BaseStation;
 
             lock(TransportLayer)
@@ -341,7 +341,7 @@ namespace RaldaRex.Devices.Common.TransportLayer
                 // A copy of the id is reversed, so the destination is the same on every command.
                 // The first two bytes are then written as the destination.
                 Array.Reverse(destinationId);
-                // 0xD0 with length field 6 always sends an explicit outer length byte.
+                // The pass-through command with length field 6 always sends an explicit outer length byte.
                 headerByte |= 0x06;
 
                 TransportLayer.BaseStream.WriteByte(headerByte);

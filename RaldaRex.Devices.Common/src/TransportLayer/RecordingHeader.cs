@@ -107,9 +107,9 @@ namespace RaldaRex.Devices.Common.TransportLayer
             using (BinaryReader reader = new BinaryReader(stream))
             {
                 headerBytes = reader.ReadBytes(HeaderLength);
-                // A first byte of 240 is the marker GetHeaderBytes writes at offset 31, so the
+                // A first sync byte is the marker GetHeaderBytes writes at offset 31, so the
                 // file starts directly with data and carries no header.
-                if (headerBytes[0] == 240)
+                if (headerBytes[0] == HardwareLinkHandler.PacketSyncByte)
                     throw new NotSupportedException("No header found in this file");
                 // Only the first two bytes are read as the id, matching the two bytes
                 // GetHeaderBytes writes; longer ids come back truncated.
@@ -200,10 +200,10 @@ namespace RaldaRex.Devices.Common.TransportLayer
             if (DeviceId.Length < 4)
                 for (int i = DeviceId.Length; i < 4; ++i)
                     stream.WriteByte((byte)' ');
-            // Byte 31 holds the 240 marker the adapter searches for, so the type code lands at
+            // Byte 31 holds the sync byte marker the adapter searches for, so the type code lands at
             // byte 35 where ParseBinaryHeader expects it.
             stream.Position = 31;
-            stream.WriteByte(240);
+            stream.WriteByte(HardwareLinkHandler.PacketSyncByte);
             stream.WriteByte(254);
             stream.WriteByte(6);
             stream.WriteByte(0);
