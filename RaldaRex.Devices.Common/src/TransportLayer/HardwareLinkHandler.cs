@@ -690,16 +690,16 @@ namespace RaldaRex.Devices.Common.TransportLayer
                             // when checksums are on. A byte of 2 or less leaves no payload, so the
                             // packet is dropped and parsing goes back to looking for a sync byte
                             // without raising a bad-packet event.
-                            int length2 = UsesChecksum ? data - 2 : data;
-                            if (length2 <= 0)
+                            int payloadLength = UsesChecksum ? data - 2 : data;
+                            if (payloadLength <= 0)
                                 parserState = PacketParserState.SyncByte;
                             else
                             {
-                                currentPacket.Data = new byte[length2];
+                                currentPacket.Data = new byte[payloadLength];
                                 parserState = PacketParserState.Data;
                                 calculatedChecksum += data;
 
-                                if (length2 == 0)
+                                if (payloadLength == 0)
                                 {
                                     parserState = PacketParserState.SyncByte;
                                 }
